@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -5,6 +7,67 @@ using System.Text;
 namespace GallaBex.EVoting.Crypto;
 
 public sealed record EnvelopeInfo(int Threshold, int Parts, string Fingerprint);
+
+/// <summary>Что получает ключевая церемония: конверт для хранилища и доли для держателей.</summary>
+public sealed record ProtectedSecret(string Envelope, EnvelopeInfo Info, IReadOnlyList<string> Shares);
+
+/// <summary>Что написано в строке доли: её номер, сколько их всего, порог и отпечаток конверта.</summary>
+public sealed record ShareInfo(int Number, int Parts, int Threshold, string Fingerprint);
+
+/// <summary>
+/// Хранение ключа подсчёта долями: секрет шифруется случайным ключом, а этот ключ делится
+/// по Шамиру — любые <c>threshold</c> долей его восстанавливают, и конверт открывается.
+/// </summary>
+public static class KeyCustody
+{
+    private const string EnvelopePrefix = "VOTEENV1.";
+
+    public static async Task<ProtectedSecret> ProtectAsync(
+        byte[] secret, int threshold, int parts, string label, IAeadCipher aead)
+    {
+        var sharing = new ThresholdSecretSharing(threshold, parts);
+        byte[] key;
+        BigInteger value;
+        // The key is shared as a field element, so a draw of zero or at or above the prime is
+        // drawn again.
+        do
+        {
+            key = CryptoUtils.RandomBytes(32);
+            value = CryptoUtils.ToBigInt(key);
+        } while (value.IsZero || value >= ThresholdSecretSharing.Prime);
+        try
+        {
+            var nonce = CryptoUtils.RandomBytes(12);
+            var (ciphertext, tag) = await aead.EncryptAsync(key, nonce, secret);
+            var envelope = EnvelopePrefix + string.Join('.',
+                new[] { Encoding.UTF8.GetBytes(label), nonce, ciphertext, tag }.Select(Convert.ToBase64String));
+            var info = new EnvelopeInfo(threshold, parts, CryptoUtils.HashHex(Encoding.UTF8.GetBytes(envelope))[..16]);
+            var shares = sharing.Split(value)
+                .Select(s => $"{SharePrefix}{s.X}.{parts}.{threshold}.{info.Fingerprint}.{CryptoUtils.Text(s.Y)}")
+                .ToList();
+            return new ProtectedSecret(envelope, info, shares);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(key);
+        }
+    }
+
+    public static ShareInfo DescribeShare(string line)
+    {
+        var tail = line.Trim();
+        var fields = tail.StartsWith(SharePrefix, StringComparison.Ordinal) ? tail[SharePrefix.Length..].Split('.') : [];
+        if (fields.Length != 5 ||
+            !int.TryParse(fields[0], out var number) || !int.TryParse(fields[1], out var parts) ||
+            !int.TryParse(fields[2], out var threshold) ||
+            number < 1 || number > parts || threshold < 2 || threshold > parts ||
+            fields[3].Length == 0 || !BigInteger.TryParse(fields[4], NumberStyles.None, CultureInfo.InvariantCulture, out _))
+            throw new KeyCustodyException("Доля ключа повреждена — строка VOTEKEY1 не читается");
+        return new ShareInfo(number, parts, threshold, fields[3]);
+    }
+
+    private const string SharePrefix = "VOTEKEY1.";
+}
 
 public static class KeyShareFile
 {

@@ -5,16 +5,6 @@ using System.Threading.Tasks;
 
 namespace GallaBex.EVoting.Crypto;
 
-/// <summary>
-/// Modexp seam. Operations that may involve secret values go through this,
-/// so another backend can perform the exponentiations instead of this process.
-/// </summary>
-public interface IModArithmetic
-{
-    Task<BigInteger> PowAsync(BigInteger value, BigInteger exponent, BigInteger modulus);
-    Task<BigInteger> InverseAsync(BigInteger value, BigInteger modulus);
-}
-
 public sealed class LocalModArithmetic : IModArithmetic
 {
     public static readonly LocalModArithmetic Instance = new();

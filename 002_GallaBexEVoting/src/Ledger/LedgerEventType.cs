@@ -1,7 +1,7 @@
 namespace GallaBex.EVoting.Ledger
 {
     /// <summary>
-    /// Implicit values 0 to 9; inserting a member renumbers later ones.
+    /// Implicit values 0 to 10; inserting a member renumbers later ones.
     /// </summary>
     public enum LedgerEventType
     {
@@ -15,5 +15,6 @@ namespace GallaBex.EVoting.Ledger
         TallyResult,
         VotingEnded,
         TokensRevealed,
+        BallotBoxOpened,
     }
 }

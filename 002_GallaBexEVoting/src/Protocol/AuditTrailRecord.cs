@@ -51,3 +51,8 @@ public sealed record TallyResultEntry(
 	long Votes,
 	string Sum = null,
 	string R = null);
+
+public sealed record MixRoundRecord(
+	int Option,
+	int Count,
+	IReadOnlyList<MixRoundProof> Rounds);
