@@ -19,23 +19,23 @@ public class ReportView : ComponentBase
     [Parameter] public string? Saved { get; set; }
 
     /// <summary>
-    /// Class suffix for a status. Any status other than Ok, Fail or Warn falls back to "skip".
+    /// Class suffix for a status. Any status other than Passed, Failed or Warning falls back to "skip".
     /// CheckCard uses this too.
     /// </summary>
     public static string Css(AuditStatus status) => status switch
     {
-        AuditStatus.Ok => "ok",
-        AuditStatus.Fail => "fail",
-        AuditStatus.Warn => "warn",
+        AuditStatus.Passed => "ok",
+        AuditStatus.Failed => "fail",
+        AuditStatus.Warning => "warn",
         _ => "skip",
     };
 
     /// <summary>Знак статуса для кружка.</summary>
     public static string Mark(AuditStatus status) => status switch
     {
-        AuditStatus.Ok => "✓",
-        AuditStatus.Fail => "✕",
-        AuditStatus.Warn => "!",
+        AuditStatus.Passed => "✓",
+        AuditStatus.Failed => "✕",
+        AuditStatus.Warning => "!",
         _ => "…",
     };
 
