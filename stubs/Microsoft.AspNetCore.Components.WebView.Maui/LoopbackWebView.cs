@@ -57,6 +57,7 @@ public sealed class LoopbackWebView
     private sealed class LoopbackWebViewManager(IServiceProvider services, Uri baseUri, IFileProvider files, string hostPage, string script)
         : WebViewManager(services, Dispatcher.CreateDefault(), baseUri, files, new JSComponentConfigurationStore(), hostPage)
     {
+        private readonly Uri _baseUri = baseUri;
         private Channel<string> _outgoing = Channel.CreateUnbounded<string>();
 
         protected override void NavigateCore(Uri absoluteUri) => Console.WriteLine($"Откройте в браузере: {absoluteUri}");
@@ -65,7 +66,7 @@ public sealed class LoopbackWebView
 
         public async Task ServeAsync(HttpContext context)
         {
-            var uri = new Uri(baseUri, context.Request.Path.Value!.TrimStart('/') + context.Request.QueryString);
+            var uri = new Uri(_baseUri, context.Request.Path.Value!.TrimStart('/') + context.Request.QueryString);
             // Page addresses without a file extension fall back to the host page, as in the web view.
             if (!TryGetResponseContent(uri.AbsoluteUri, !Path.HasExtension(uri.AbsolutePath),
                     out var status, out _, out var content, out var headers))
@@ -107,7 +108,7 @@ public sealed class LoopbackWebView
                     if (received.MessageType == WebSocketMessageType.Close) break;
                     message.Write(buffer, 0, received.Count);
                     if (!received.EndOfMessage) continue;
-                    MessageReceived(baseUri, Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+                    MessageReceived(_baseUri, Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
                     message.SetLength(0);
                 }
             }

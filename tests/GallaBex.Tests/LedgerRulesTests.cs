@@ -58,4 +58,21 @@ public class LedgerRulesTests
         Assert.Equal("Цепочка не сходится", check.Summary);
         Assert.Contains("В генезис-блоке есть записи", check.Problems);
     }
+
+    [Fact]
+    public async Task DownloadIsReadBackByTheAudit()
+    {
+        var blocks = Sample();
+        var download = new ChainDownload(new ChainFile { Journal = ChainFile.RegistrarJournal, PollId = 12, Height = 3 }, blocks.ToAsyncEnumerable());
+        using var stream = new MemoryStream();
+        await download.WriteAsync(stream, default);
+
+        var (file, sha) = ElectionAudit.Load(stream.ToArray());
+
+        Assert.Equal("poll-12-registrar.json", download.FileName);
+        Assert.Equal((ChainFile.RegistrarJournal, 12, 3), (file.Journal, file.PollId, file.Height));
+        Assert.Equal(blocks.Select(b => b.Hash), file.Blocks.Select(b => b.Hash));
+        Assert.True(LedgerRules.VerifyChain(file.Blocks, 2).IsValid);
+        Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream.ToArray())), sha);
+    }
 }
