@@ -31,7 +31,7 @@ public static class Program
             : Results.NotFound());
         app.MapGet("/api/evoting/ledger/{pollId:int}/download", (int pollId, string? k, HttpContext context) => Known(pollId, k)
             ? Download(poll.Registrar, context)
-            : Task.FromResult(context.Response.StatusCode = StatusCodes.Status404NotFound));
+            : Results.NotFound().ExecuteAsync(context));
         app.MapGet(BallotBoxRoutes.LedgerDownload(BallotBoxRoutes.Session("", poll.Info.SessionId)),
             (HttpContext context) => Download(poll.Box, context));
 

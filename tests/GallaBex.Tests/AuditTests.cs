@@ -10,7 +10,7 @@ namespace GallaBex.Tests;
 public class AuditTests
 {
     /// <summary>Three options, five voters, boris revotes from 2 to 3.</summary>
-    private static readonly Lazy<PollRun> Tallied = new(() => PollRun.Run(2041, "Бюджет двора", ["Площадка", "Парковка", "Сквер"],
+    internal static readonly Lazy<PollRun> Tallied = new(() => PollRun.Run(2041, "Бюджет двора", ["Площадка", "Парковка", "Сквер"],
         [("anna", 1), ("boris", 2), ("vera", 1), ("gleb", 3), ("dina", 1), ("boris", 3)]));
 
     private static async Task<AuditReport> Audit(ChainFile box, ChainFile? registrar)
