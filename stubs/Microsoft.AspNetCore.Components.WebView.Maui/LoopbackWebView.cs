@@ -78,12 +78,12 @@ public sealed class LoopbackWebView
             context.Response.StatusCode = status;
             foreach (var (name, value) in headers.Where(h => h.Key != "Content-Length"))
                 context.Response.Headers[name] = value;
-            if (!context.Response.ContentType?.StartsWith("text/html", StringComparison.Ordinal) ?? true)
+            if (context.Response.ContentType?.StartsWith("text/html", StringComparison.Ordinal) != true)
             {
-                await content.CopyToAsync(context.Response.Body);
+                await body.CopyToAsync(context.Response.Body);
                 return;
             }
-            var page = await new StreamReader(content).ReadToEndAsync();
+            var page = await new StreamReader(body).ReadToEndAsync();
             await context.Response.WriteAsync(page.Replace("</head>", script + "</head>", StringComparison.OrdinalIgnoreCase));
         }
 

@@ -55,8 +55,7 @@ public sealed class PollRun
 
         // The voter's app blinds a token, the registrar signs it blind, the ballot box takes the ballot
         // only when BallotRules accept it; a revote replaces the same token's last receipt.
-        var voters = new Dictionary<string, (VoterSecrets Secrets, string Receipt)>();
-        var counted = new Dictionary<string, AnonymousBallot>();
+        var voters = new Dictionary<string, (VoterSecrets Secrets, AnonymousBallot Ballot, string Receipt)>();
         foreach (var (voter, option) in votes)
         {
             var revote = voters.TryGetValue(voter, out var known);
@@ -79,32 +78,31 @@ public sealed class PollRun
                 Ciphertexts = ballot.Entries.Select(x => new BallotRecordEntry(x.OptionId, x.Ciphertext, x.Proof)).ToList(),
                 Replaces = revote ? [known.Receipt] : null!,
             }));
-            voters[voter] = (secrets, check.Receipt);
-            counted[voter] = ballot;
+            voters[voter] = (secrets, ballot, check.Receipt);
         }
 
         if (stage != "open")
         {
-            box.Add(Record(LedgerEventType.VotingEnded, new { ballots = counted.Count }));
+            box.Add(Record(LedgerEventType.VotingEnded, new { ballots = voters.Count }));
             box.Add(Record(LedgerEventType.TokensRevealed, new TokensRevealedRecord(voters.Values.Select(v => new RevealedToken(
                 BallotRules.TokenHash(CryptoUtils.Parse(v.Secrets.Token)), v.Secrets.Token, v.Secrets.Signature!)).ToList())));
         }
         if (stage == "tallied")
         {
-            var replaced = votes.Count - counted.Count;
-            box.Add(Record(LedgerEventType.TallyStarted, new TallyStartedRecord(counted.Count, replaced)));
+            var replaced = votes.Count - voters.Count;
+            box.Add(Record(LedgerEventType.TallyStarted, new TallyStartedRecord(voters.Count, replaced)));
             var key = tallyKey.PublicKey;
             var results = new List<TallyResultEntry>();
             foreach (var option in info.Options)
             {
-                var ciphertexts = counted.Values.Select(b => PaillierCiphertext.Parse(b.Entries.Single(x => x.OptionId == option.OptionId).Ciphertext)).ToList();
+                var ciphertexts = voters.Values.Select(v => PaillierCiphertext.Parse(v.Ballot.Entries.Single(x => x.OptionId == option.OptionId).Ciphertext)).ToList();
                 box.Add(Record(LedgerEventType.MixRound, new MixRoundRecord(option.OptionId, ciphertexts.Count, new MixNet(key).Mix(ciphertexts).Proofs)));
                 var sum = key.Sum(ciphertexts);
                 var sumVotes = tallyKey.PrivateKey.Decrypt(key, sum);
                 results.Add(new TallyResultEntry(option.OptionId, option.Number, (long)sumVotes, sum.ToString(),
                     CryptoUtils.Text(tallyKey.PrivateKey.RecoverRandomness(key, sum, sumVotes))));
             }
-            box.Add(Record(LedgerEventType.TallyResult, new TallyResultRecord { Poll = pollId, Ballots = counted.Count, Replaced = replaced, Results = results }));
+            box.Add(Record(LedgerEventType.TallyResult, new TallyResultRecord { Poll = pollId, Ballots = voters.Count, Replaced = replaced, Results = results }));
         }
 
         return new PollRun { Info = info, Registrar = Ledger(info, ChainFile.RegistrarJournal, registrar), Box = Ledger(info, ChainFile.BallotBoxJournal, box) };

@@ -43,7 +43,7 @@ public static class KeyCustody
                 new[] { Encoding.UTF8.GetBytes(label), nonce, ciphertext, tag }.Select(Convert.ToBase64String));
             var info = new EnvelopeInfo(threshold, parts, CryptoUtils.HashHex(Encoding.UTF8.GetBytes(envelope))[..16]);
             var shares = sharing.Split(value)
-                .Select(s => $"{SharePrefix}{s.X}.{parts}.{threshold}.{info.Fingerprint}.{CryptoUtils.Text(s.Y)}")
+                .Select(s => $"{KeyShareFile.SharePrefix}{s.X}.{parts}.{threshold}.{info.Fingerprint}.{CryptoUtils.Text(s.Y)}")
                 .ToList();
             return new ProtectedSecret(envelope, info, shares);
         }
@@ -56,7 +56,7 @@ public static class KeyCustody
     public static ShareInfo DescribeShare(string line)
     {
         var tail = line.Trim();
-        var fields = tail.StartsWith(SharePrefix, StringComparison.Ordinal) ? tail[SharePrefix.Length..].Split('.') : [];
+        var fields = tail.StartsWith(KeyShareFile.SharePrefix, StringComparison.Ordinal) ? tail[KeyShareFile.SharePrefix.Length..].Split('.') : [];
         if (fields.Length != 5 ||
             !int.TryParse(fields[0], out var number) || !int.TryParse(fields[1], out var parts) ||
             !int.TryParse(fields[2], out var threshold) ||
@@ -65,8 +65,6 @@ public static class KeyCustody
             throw new KeyCustodyException("Доля ключа повреждена — строка VOTEKEY1 не читается");
         return new ShareInfo(number, parts, threshold, fields[3]);
     }
-
-    private const string SharePrefix = "VOTEKEY1.";
 }
 
 public static class KeyShareFile
@@ -129,7 +127,7 @@ public static class KeyShareFile
     }
 
     public const string SealedPrefix = "VOTEKEY1-SEALED.";
-    private const string SharePrefix = "VOTEKEY1.";
+    internal const string SharePrefix = "VOTEKEY1.";
     private const string HolderLabel = "Держатель: ";
 }
 
