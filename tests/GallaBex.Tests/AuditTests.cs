@@ -67,6 +67,8 @@ public class AuditTests
             .Select(t => LedgerRecords.Parse<BallotRecord>(t.PayloadJson)!).ToList();
         var swapped = Edit(poll.Box, LedgerEventType.VoteSubmitted, json => json.Replace(ballots[0].Ciphertexts[0].C, ballots[1].Ciphertexts[0].C));
         Assert.Contains("не сошлось", Assert.Single(Check(await Audit(swapped, poll.Registrar), "ballots").Problems));
+        var damaged = Edit(poll.Box, LedgerEventType.VoteSubmitted, json => json.Replace(ballots[0].Ciphertexts[0].C, "повреждён"));
+        Assert.Contains(Check(await Audit(damaged, poll.Registrar), "tally").Problems, p => p.Contains("шифротекст повреждён"));
 
         var result = LedgerRecords.Parse<TallyResultRecord>(poll.Box.Blocks.SelectMany(b => b.Transactions).Single(t => t.Type == LedgerEventType.TallyResult).PayloadJson)!;
         var changed = result with { Results = result.Results.Select(r => r with { Votes = 5 - r.Votes }).ToList() };

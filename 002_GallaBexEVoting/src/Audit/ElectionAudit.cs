@@ -506,7 +506,8 @@ public static class ElectionAudit
         foreach (var ballot in counted)
             foreach (var entry in ballot.Record!.Ciphertexts)
                 if (sums.ContainsKey(entry.Option))
-                    sums[entry.Option] = key.Add(sums[entry.Option], PaillierCiphertext.Parse(entry.C));
+                    try { sums[entry.Option] = key.Add(sums[entry.Option], PaillierCiphertext.Parse(entry.C)); }
+                    catch (FormatException) { problems.Add($"Бюллетень {Short(ballot.Record.Receipt)}: шифротекст повреждён — в сумму не вошёл"); }
 
         var mixes = records.Where(e => e.Tx.Type == LedgerEventType.MixRound)
             .Select(e => LedgerRecords.Parse<MixRoundRecord>(e.Tx.PayloadJson)).Where(m => m is not null).ToDictionary(m => m!.Option, m => m!);

@@ -147,7 +147,7 @@ public static class CryptoUtils
 
     public static byte[] Hash(params byte[][] parts)
     {
-        var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // Parts are hashed as one concatenation, with no lengths or separators.
         foreach (var part in parts) hash.AppendData(part);
         return hash.GetHashAndReset();

@@ -146,7 +146,7 @@ public static class BallotRules
 
             // Проверка, что шифротекст варианта содержит 0 или 1.
             var context = EntryContext(session.SessionId, tokenHash, entry.OptionId);
-            if (!entry.Proof.Verify(key, ciphertext, BitValues, context))
+            if (entry.Proof == null || !entry.Proof.Verify(key, ciphertext, BitValues, context))
                 return BallotCheck.Reject("Доказательство варианта не сошлось");
 
             sum = key.Add(sum, ciphertext);
