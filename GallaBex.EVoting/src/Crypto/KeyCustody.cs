@@ -55,8 +55,8 @@ public static class KeyCustody
 
     public static ShareInfo DescribeShare(string line)
     {
-        var tail = line.Trim();
-        var fields = tail.StartsWith(KeyShareFile.SharePrefix, StringComparison.Ordinal) ? tail[KeyShareFile.SharePrefix.Length..].Split('.') : [];
+        var trimmed = line.Trim();
+        var fields = trimmed.StartsWith(KeyShareFile.SharePrefix, StringComparison.Ordinal) ? trimmed[KeyShareFile.SharePrefix.Length..].Split('.') : [];
         if (fields.Length != 5 ||
             !int.TryParse(fields[0], out var number) || !int.TryParse(fields[1], out var parts) ||
             !int.TryParse(fields[2], out var threshold) ||

@@ -62,18 +62,18 @@ public sealed class MixNet
         var order = Enumerable.Range(0, input.Count).ToArray();
         RandomNumberGenerator.Shuffle(order.AsSpan());
         var output = new List<PaillierCiphertext>(input.Count);
-        var R = BigInteger.One; // Π r_i, the value published so anyone can recheck
+        var factorProduct = BigInteger.One; // Π r_i, the value published so anyone can recheck
         foreach (var idx in order)
         {
             var r = CryptoUtils.RandomCoprime(key.N);
             var zero = key.Encrypt(0, r);
             output.Add(key.Add(input[idx], zero));
-            R = CryptoUtils.Mod(R * r, key.N);
+            factorProduct = CryptoUtils.Mod(factorProduct * r, key.N);
         }
         return (output, new MixRoundProof(
             round, input.Count,
             CryptoUtils.Text(Product(input)), CryptoUtils.Text(Product(output)),
-            CryptoUtils.Text(R)));
+            CryptoUtils.Text(factorProduct)));
     }
 
     private BigInteger Product(IEnumerable<PaillierCiphertext> ciphertexts) =>

@@ -89,15 +89,15 @@ public sealed record PaillierOrProof(IReadOnlyList<PaillierOrProofBranch> Branch
         responses[trueIndex] = CryptoUtils.Mod(
             secret * await math.PowAsync(randomizer, challenges[trueIndex], key.N), key.N);
 
-        var text = new PaillierOrProofBranch[allowed.Count];
+        var branches = new PaillierOrProofBranch[allowed.Count];
         for (var index = 0; index < allowed.Count; index++)
         {
-            text[index] = new PaillierOrProofBranch(
+            branches[index] = new PaillierOrProofBranch(
                 CryptoUtils.Text(commitments[index]),
                 CryptoUtils.Text(challenges[index]),
                 CryptoUtils.Text(responses[index]));
         }
-        return new PaillierOrProof(text);
+        return new PaillierOrProof(branches);
 
         // Each task writes only its own index, so the concurrent writes never overlap.
         async Task Fake(int index, BigInteger inverseTarget)
@@ -124,7 +124,7 @@ public sealed record PaillierOrProof(IReadOnlyList<PaillierOrProofBranch> Branch
         {
             var targets = Targets(key, ciphertext, allowed);
             var commitments = new BigInteger[allowed.Count];
-            BigInteger fake = BigInteger.Zero;
+            BigInteger challengeSum = BigInteger.Zero;
 
             for (var index = 0; index < allowed.Count; index++)
             {
@@ -146,11 +146,11 @@ public sealed record PaillierOrProof(IReadOnlyList<PaillierOrProofBranch> Branch
                 if (left != right) return false;
 
                 commitments[index] = commitment;
-                fake += challenge;
+                challengeSum += challenge;
             }
 
             var expected = Challenge(key, ciphertext, allowed, commitments, context);
-            return CryptoUtils.Mod(fake, ChallengeModulus) == expected;
+            return CryptoUtils.Mod(challengeSum, ChallengeModulus) == expected;
         }
         catch (Exception exception) when (exception is FormatException or ArithmeticException)
         {

@@ -28,11 +28,11 @@ public sealed record PaillierPrivateKey(BigInteger Lambda, BigInteger Mu)
         // (1 − m·n) is the inverse of (1 + m·n) mod n², because their product is 1 − m²n² ≡ 1, so
         // the message factor is stripped and r^n remains.
         var inverse = CryptoUtils.Mod(BigInteger.One - message * n, publicKey.N2);
-        var rank = CryptoUtils.Mod(ciphertext.Value * inverse, publicKey.N2);
+        var randomizerPower = CryptoUtils.Mod(ciphertext.Value * inverse, publicKey.N2);
         // n must be invertible mod λ; key generation keeps gcd(n, (p−1)(q−1)) = 1, which also
         // gives gcd(n, λ) = 1.
         var lambdaInverse = CryptoUtils.ModInverse(CryptoUtils.Mod(n, Lambda), Lambda);
-        return BigInteger.ModPow(CryptoUtils.Mod(rank, n), lambdaInverse, n);
+        return BigInteger.ModPow(CryptoUtils.Mod(randomizerPower, n), lambdaInverse, n);
     }
 
     public string ToJson() => JsonSerializer.Serialize(

@@ -186,8 +186,8 @@ public sealed class ChainSource(HttpClient http)
     {
         try
         {
-            var (file, name) = ElectionAudit.Load(bytes);
-            return new LoadedChain(file, name, bytes, origin);
+            var (file, sha256) = ElectionAudit.Load(bytes);
+            return new LoadedChain(file, sha256, bytes, origin);
         }
         catch (Exception ex) when (ex is JsonException or InvalidDataException or NotSupportedException)
         {

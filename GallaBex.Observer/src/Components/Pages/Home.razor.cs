@@ -84,20 +84,20 @@ public class Home : ComponentBase, IDisposable
 
         try
         {
-            var chain = await load(_cts.Token);
+            var sources = await load(_cts.Token);
             // A null source ends the run with no error and no report. The finally block still
             // clears _cts.
-            if (chain is null) return;
+            if (sources is null) return;
             // Stored before the audit, so after a failed audit _sources is new but _report is
             // null, and Save does nothing.
-            _sources = chain;
+            _sources = sources;
 
             // Progress<T> captures the synchronization context when it is created, so stage
             // updates are reported back on the UI context.
             var progress = new Progress<AuditProgress>(p => Show(p.Stage + "…", p.Done, p.Total));
             _report = await ElectionAudit.RunAsync(
-                chain.Box.File, chain.Box.Sha256,
-                chain.Registrar?.File, chain.Registrar?.Sha256,
+                sources.Box.File, sources.Box.Sha256,
+                sources.Registrar?.File, sources.Registrar?.Sha256,
                 progress, _cts.Token);
         }
         catch (SourceException ex) { _error = ex.Message; }

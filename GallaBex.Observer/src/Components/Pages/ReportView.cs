@@ -130,7 +130,7 @@ public class ReportView : ComponentBase
             // The divisor is the sum of all votes, not the largest count, so bar widths are shares
             // of the total. Votes of 30 and 10 give 75% and 25%. The floor of 1 keeps an all-zero
             // result from dividing by zero.
-            var max = Math.Max(1L, Report.Results.Sum(r => r.Votes));
+            var total = Math.Max(1L, Report.Results.Sum(r => r.Votes));
             builder.AddMarkupContent(51, "<h3 class=\"sub-title\">Итог</h3>");
             builder.OpenElement(52, "div");
             builder.AddAttribute(53, "class", "results");
@@ -157,7 +157,7 @@ public class ReportView : ComponentBase
                 builder.OpenElement(68, "div");
                 builder.AddAttribute(69, "class", "bar-fill");
                 builder.AddAttribute(70, "style",
-                    "width:" + (100.0 * r.Votes / max).ToString("0.##", CultureInfo.InvariantCulture) + "%");
+                    "width:" + (100.0 * r.Votes / total).ToString("0.##", CultureInfo.InvariantCulture) + "%");
                 builder.CloseElement();
                 builder.CloseElement();
 
