@@ -21,7 +21,7 @@ public static class ElectionAudit
     {
         // A JSON literal null deserializes to null and is rejected here.
         var file = JsonSerializer.Deserialize<ChainFile>(bytes, ChainFile.Json) ?? throw new InvalidDataException("Файл пуст");
-        if (file.Format != "GallaBex.Chain/1") throw new InvalidDataException($"Неизвестный формат файла: {file.Format}");
+        if (file.Format != ChainFile.CurrentFormat) throw new InvalidDataException($"Неизвестный формат файла: {file.Format}");
         // The hash is taken over the exact bytes loaded, not a re-serialization, so it identifies
         // the file as downloaded.
         return (file, Convert.ToHexStringLower(SHA256.HashData(bytes)));
@@ -32,11 +32,11 @@ public static class ElectionAudit
     {
         var checks = new List<AuditCheck>();
         progress?.Report(new AuditProgress("Цепочки блоков", 0, 1));
-        checks.Add(await Task.Run(() => Chain(box, "ballot-box", "box-chain", "Цепочка хранилища бюллетеней"), cancellationToken));
+        checks.Add(await Task.Run(() => Chain(box, ChainFile.BallotBoxJournal, "box-chain", "Цепочка хранилища бюллетеней"), cancellationToken));
         checks.Add(registrar is null
             ? Skipped("registrar-chain", "Цепочка регистратора", "Файл журнала регистратора не загружен",
                   Explain.Chain)
-            : await Task.Run(() => Chain(registrar, "registrar", "registrar-chain", "Цепочка регистратора"), cancellationToken));
+            : await Task.Run(() => Chain(registrar, ChainFile.RegistrarJournal, "registrar-chain", "Цепочка регистратора"), cancellationToken));
 
         var all = box.Blocks.SelectMany(b => b.Transactions.Select(t => new Entry(b.Index, t))).ToList();
         var regRecords = registrar?.Blocks.SelectMany(b => b.Transactions.Select(t => new Entry(b.Index, t))).ToList() ?? [];

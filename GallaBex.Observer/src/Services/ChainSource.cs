@@ -162,8 +162,8 @@ public sealed class ChainSource(HttpClient http)
     /// </summary>
     private static AuditSources Classify(List<LoadedChain> chains)
     {
-        var boxes = chains.Where(c => c.File.Journal == "ballot-box").ToList();
-        var registrars = chains.Where(c => c.File.Journal == "registrar").ToList();
+        var boxes = chains.Where(c => c.File.Journal == ChainFile.BallotBoxJournal).ToList();
+        var registrars = chains.Where(c => c.File.Journal == ChainFile.RegistrarJournal).ToList();
 
         if (boxes.Count != 1)
         {
