@@ -242,7 +242,7 @@ public static class ElectionAudit
     {
         // Comparing the sorted option lists requires each passport option to appear exactly once,
         // with no extras or repeats. optionIds is already sorted by the caller.
-        if (!record.Ciphertexts.Select(c => c.Option).ToList().OrderBy(o => o).SequenceEqual(optionIds))
+        if (!record.Ciphertexts.Select(c => c.Option).OrderBy(o => o).SequenceEqual(optionIds))
             return "состав вариантов не совпадает с паспортом";
         var ciphertexts = new List<PaillierCiphertext>();
         foreach (var entry in record.Ciphertexts)
@@ -587,8 +587,7 @@ public static class ElectionAudit
         var all = problems.OrderBy(p => p, StringComparer.Ordinal).ToList();
         // Отчёт о результате — не разбор: при огромном числе нарушений его ограничиваем, а не ломаем.
         if (all.Count <= MaxProblems) return all;
-        var kept = new List<string>(all.Take(MaxProblems)) { $"…и ещё {all.Count - MaxProblems}" };
-        return kept;
+        return new List<string>(all.Take(MaxProblems)) { $"…и ещё {all.Count - MaxProblems}" };
     }
 
     private static string Count(int n, string one, string few, string many) =>

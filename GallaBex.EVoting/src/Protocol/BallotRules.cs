@@ -26,8 +26,7 @@ public static class BallotRules
     {
         // A maxChoices of zero or less still yields {1}, and 3 yields {1, 2, 3}. Zero is never in
         // the set, so a ballot with no marks has no allowed sum.
-        var values = Enumerable.Range(1, Math.Max(1, maxChoices)).Select(i => new BigInteger(i)).ToList();
-        return values;
+        return Enumerable.Range(1, Math.Max(1, maxChoices)).Select(i => new BigInteger(i)).ToList();
     }
 
     /// <summary>

@@ -13,5 +13,5 @@ public static class VoterStorage
     /// N formats the Guid as 32 hex digits, and the name keeps only 16 hash characters.
     /// </summary>
     public static string EntryName(Guid sessionId, string storageKey) =>
-        $"vote.{sessionId:N}.{CryptoUtils.HashHex(new[] { Encoding.UTF8.GetBytes("vote-storage|" + storageKey) }).Substring(0, 16)}";
+        $"vote.{sessionId:N}.{CryptoUtils.HashHex(Encoding.UTF8.GetBytes("vote-storage|" + storageKey)).Substring(0, 16)}";
 }

@@ -43,8 +43,8 @@ public class Home : ComponentBase, IDisposable
 
     // ── запуск ───────────────────────────────────────────────────────────────
 
-    private Task DownloadAndCheck() => RunAsync(async token =>
-        await Source.DownloadAsync(_url, new Progress<string>(stage => Show(stage)), token));
+    private Task DownloadAndCheck() => RunAsync(token =>
+        Source.DownloadAsync(_url, new Progress<string>(stage => Show(stage)), token));
 
     /// <summary>
     /// The picker takes no cancellation token, so Cancel only takes effect once the audit itself is
